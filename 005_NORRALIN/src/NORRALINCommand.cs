@@ -1,0 +1,12 @@
+namespace NORRALIN
+{
+    /// <summary>
+    /// Values are the command tag bytes sent on the wire.
+    /// </summary>
+    public enum NORRALINCommand
+    {
+        TIME = 0x0F,
+        PING = 0x14,
+        SC_ARM_DISARM = 0x3C
+    }
+}

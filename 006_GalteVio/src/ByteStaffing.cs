@@ -1,0 +1,87 @@
+using System.Collections.Generic;
+
+namespace GalteVio
+{
+    /// <summary>
+    /// Byte stuffing for framed links: END marks a frame boundary, so it and ESC never appear raw
+    /// inside an encoded payload.
+    /// </summary>
+    public static class ByteStaffing
+    {
+        public const byte END = 0xfd;
+        public const byte ESC = 0x7d;
+        public const byte STEND = 0x5e;
+        public const byte STESC = 0x5d;
+
+        /// <summary>
+        /// Each END or ESC grows the output by one byte, so the output is at most twice the input;
+        /// {0x01, 0xfd, 0x7d} becomes {0x01, 0x7d, 0x5e, 0x7d, 0x5d}.
+        /// </summary>
+        public static byte[] ProcessForSending(byte[] input)
+        {
+            List<byte> updateData = new List<byte>();
+            foreach (byte b in input)
+            {
+                switch (b)
+                {
+                    case ESC:
+                        updateData.Add(0x7d);
+                        updateData.Add(0x5d);
+                        break;
+                    case END:
+                        updateData.Add(0x7d);
+                        updateData.Add(0x5e);
+                        break;
+                    default:
+                        updateData.Add(b);
+                        break;
+                }
+            }
+            return updateData.ToArray();
+        }
+        public static byte[] ProcessAfterReceive(byte[] input)
+        {
+            List<byte> updateData = new List<byte>();
+            // Set after an ESC byte so the following byte is read as an escape code rather than as
+            // data.
+            bool b_check_next = false;
+            foreach (byte b in input)
+            {
+                switch (b)
+                {
+                    // Outside an escape sequence, 0x5e is ordinary data and is kept as is.
+                    case 0x5e:
+                        if (b_check_next)
+                        {
+                            updateData.Add(0xfd);
+                            b_check_next = false;
+                        }
+                        else
+                        {
+                            updateData.Add(0x5e);
+                        }
+                        break;
+                    case 0x5d:
+                        if (b_check_next)
+                        {
+                            updateData.Add(0x7d);
+                            b_check_next = false;
+                        }
+                        else
+                        {
+                            updateData.Add(0x5d);
+                        }
+                        break;
+                    // ESC itself is dropped; only the byte after it decides what gets written.
+                    case 0x7d:
+                        b_check_next = true;
+                        break;
+                    default:
+                        updateData.Add(b);
+                        break;
+                }
+            }
+            return updateData.ToArray();
+        }
+    }
+}
