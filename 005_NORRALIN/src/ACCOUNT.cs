@@ -251,7 +251,7 @@ namespace NORRALIN
                     // including tag and length, so the loop steps field by field.
                     for (int i = dataStartIndex; i < loopEndIndex; i += offset)
                     {
-                        byte[] byteTmp = CMLByteProcessor.ExtractBytes(input, i, ref offset);
+                        byte[] byteTmp = CMLByteProcessor.ExtractBytes(input, i, out offset);
                         switch (input[i])
                         {
                             case 1:

@@ -123,7 +123,7 @@ namespace NORRALIN
                 {
                     // Assumes the extracted field holds at least 4 bytes; a shorter field makes
                     // BitConverter throw.
-                    pingInterval = BitConverter.ToUInt32(CMLByteProcessor.ExtractBytes(input, index, ref offset), 0);
+                    pingInterval = BitConverter.ToUInt32(CMLByteProcessor.ExtractBytes(input, index, out offset), 0);
                     index += offset;
                 }
                 else if (input[index] == 3)

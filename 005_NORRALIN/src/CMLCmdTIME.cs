@@ -140,7 +140,7 @@ namespace NORRALIN
                     index += 3;
                 } else if (input[index] == 1 || input[index] == 2) //PARAM или VALUE
                 {
-                    time = cml_time.FromByteArray(CMLByteProcessor.ExtractBytes(input, index, ref offset));
+                    time = cml_time.FromByteArray(CMLByteProcessor.ExtractBytes(input, index, out offset));
                     index += offset;
                 }                            
                 else if (input[index] == 3)

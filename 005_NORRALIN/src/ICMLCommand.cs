@@ -2,10 +2,10 @@ namespace NORRALIN
 {
     public interface ICMLCommand
     {
-        NORRALINCommand CommandTag { get; }
+        CMLCommand CommandTag { get; }
 
-        NORRALINCommandType CommandType { get; }
-        NORRALINCommandResult CommandResult { get; }
+        CMLCommandType CommandType { get; }
+        CMLCommandResult CommandResult { get; }
 
         /// <summary>
         /// HasParam and HasValue tell callers whether ParamToByteArray and ValueToByteArray have

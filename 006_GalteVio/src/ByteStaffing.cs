@@ -83,5 +83,31 @@ namespace GalteVio
             }
             return updateData.ToArray();
         }
+
+        /// <summary>
+        /// For a buffer whose stuffing is already removed and that starts with a message (tag,
+        /// length in one byte, or two when the first is above 127, data, END): offset is where the
+        /// data starts and length is the data length plus the END byte. A buffer too short for a
+        /// header gives length 0.
+        /// </summary>
+        public static void ProcessForProtocolMessageStartLength(byte[] input, out int offset, out int length)
+        {
+            offset = 0;
+            length = 0;
+            if (input == null || input.Length < 2)
+                return;
+            if (input[1] > 127)
+            {
+                if (input.Length < 3)
+                    return;
+                offset = 3;
+                length = (input[1] & 0x7f) + input[2] * 128 + 1;
+            }
+            else
+            {
+                offset = 2;
+                length = input[1] + 1;
+            }
+        }
     }
 }

@@ -1,6 +1,6 @@
 namespace NORRALIN
 {
-    public enum NORRALINEventTag
+    public enum CMLEventTag
     {
         /// <summary>
         /// Tag values are the first byte of each outer message.
@@ -18,6 +18,13 @@ namespace NORRALIN
         COMMAND = 0x0F,
         SETTING = 0x10,
         PANEL_EVENT = 0x46,
-        EVMAN = 0x51
+        EVMAN = 0x51,
+
+        cmlACCOUNT = ACCOUNT,
+        cmlEVACK = EVACK,
+        cmlEVNACK = EVNACK,
+        cmlPING = PING,
+        cmlCOMMAND = COMMAND,
+        cmlPANEL_EVENT = PANEL_EVENT
     }
 }

@@ -1,12 +1,13 @@
 namespace NORRALIN
 {
-    public enum NORRALINCommandResult
+    public enum CMLCommandResult
     {
         /// <summary>
         /// NoResult is -1, outside the byte range, so it never matches a received result byte.
         /// </summary>
         NoResult = -1,
         OK = 0x00,
-        ERROR = 0x01
+        ERROR = 0x01,
+        ReqFail = ERROR
     }
 }

@@ -5,7 +5,7 @@ using GalteVio;
 
 namespace NORRALIN
 {
-    public struct NORRALINSettingArmAllowed
+    public struct CMLSettingArmAllowed
     {
         public const byte ARM_ALLOWED = 0;
         public const byte ARM_PAYMENT_NAG = 1;
@@ -14,7 +14,7 @@ namespace NORRALIN
 
         byte m_Value;
         uint m_EventNum;
-        public NORRALINSettingArmAllowed(uint eventNum, byte ArmAllowedValue)
+        public CMLSettingArmAllowed(uint eventNum, byte ArmAllowedValue)
         {
             m_EventNum = eventNum;
             m_Value = ArmAllowedValue;
@@ -34,11 +34,11 @@ namespace NORRALIN
 
             // Each length prefix counts only the bytes present at that moment, so the wrapping
             // order must not change.
-            packet.InsertRange(0, NORRALINLengthProcessor.ProcessLengthForSending(packet.Count));
+            packet.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(packet.Count));
             packet.Insert(0, (byte)NORRALINSetting.SECURITY);
 
             // NORRALIN structure
-            packet.InsertRange(0, NORRALINLengthProcessor.ProcessLengthForSending(packet.Count));
+            packet.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(packet.Count));
             packet.Insert(0, (byte)NORRALINSettingOperationType.SET);
             // SAVE and the trailing zero follow the setting block, after its length was taken, and
             // are counted by the later length.
@@ -47,8 +47,8 @@ namespace NORRALIN
             packet.Insert(0, 0x02);
             packet.Insert(0, 0x01);
             packet.Insert(0, 0x01);
-            packet.InsertRange(0, NORRALINLengthProcessor.ProcessLengthForSending(packet.Count));
-            packet.Insert(0, (byte)NORRALINEventTag.SETTING);
+            packet.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(packet.Count));
+            packet.Insert(0, (byte)CMLEventTag.SETTING);
 
             List<byte> bytes = new List<byte>();
             // Byte stuffing is applied to the whole packet before the terminator is added.

@@ -1,0 +1,16 @@
+#!/usr/bin/env bash
+# Installs what a new machine lacks, builds the solution and runs every test.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+need=()
+command -v mono >/dev/null || need+=(mono-complete)
+command -v xvfb-run >/dev/null || need+=(xvfb)
+if [ ${#need[@]} -gt 0 ]; then
+    apt-get update
+    DEBIAN_FRONTEND=noninteractive apt-get install -y "${need[@]}"
+fi
+
+export MONO_IOMAP=all
+dotnet build CMLEventSource.slnx
+xvfb-run -a dotnet test CMLEventSource.slnx --no-build
