@@ -14,11 +14,18 @@ namespace AndromedaEventSourceConfig
         /// <returns>список конфигураций источников событий.</returns>
         public static List<EventSourceConfig> GetConfigFromDB()
         {
+            return GetConfigFromDB("[dbo].[GetCMLEventSources]", EventSourceType.CmlEventSourceType);
+        }
+
+        /// <summary>
+        /// Event sources of one type, read by the procedure that lists them.
+        /// </summary>
+        internal static List<EventSourceConfig> GetConfigFromDB(string commandText, EventSourceType eventSourceType)
+        {
             var configList = new List<EventSourceConfig>();
             // The connection comes from a shared singleton. It may already be open, so it is
             // opened only when it is not.
             var con = AndromedaDBCon.Instance.GetConnection();
-            const string commandText = "[dbo].[GetCMLEventSources]";
             using (OleDbCommand command = con.CreateCommand())
             {
                 command.CommandType = CommandType.StoredProcedure;
@@ -34,7 +41,7 @@ namespace AndromedaEventSourceConfig
                     while (reader.Read())
                     {
                         // Description может быть NULL
-                        configList.Add(EventSourceConfig.CreateFromDB(reader.GetInt32(0), reader.GetString(1), (reader.IsDBNull(2) ? string.Empty : reader.GetString(2)), reader.GetBoolean(3), reader.GetString(4), EventSourceType.CmlEventSourceType));
+                        configList.Add(EventSourceConfig.CreateFromDB(reader.GetInt32(0), reader.GetString(1), (reader.IsDBNull(2) ? string.Empty : reader.GetString(2)), reader.GetBoolean(3), reader.GetString(4), eventSourceType));
                     }
                 }
                 con.Close();
