@@ -11,8 +11,6 @@ using AndromedaEventSourceConfig;
 
 namespace CMLWindowsService
 {
-    public delegate void ConnectedDeviceEventHandler(Object sender, ConnectedDeviceEventArgs e);
-
     /// <summary>
     /// Keeps the device list in step with the server's connections and raises ConnectedDeviceClosed
     /// for each device that drops.

@@ -178,11 +178,6 @@ namespace CMLWindowsService
         public DeviceNotFoundException() : base() { }
     }
 
-    /// <summary>
-    /// Raised with the endpoint of a device about to leave the list.
-    /// </summary>
-    public delegate void DeviceRemovedEventHandler(DeviceRemoverEventArgs e);
-
     public class DeviceRemoverEventArgs : EventArgs
     {
         private IPEndPoint m_endpoint;

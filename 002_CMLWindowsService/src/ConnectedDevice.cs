@@ -280,7 +280,7 @@ namespace CMLWindowsService
                     try
                     {
                         COMMAND cmdT = COMMAND.FromByteArray(CMLMessage, false);
-                        EVACK accepted = null;
+                        ICMLCommand accepted = cmdT.Command;
                         // Only a RESET command result is accepted; any other command gets EVNACK.
                         if ((cmdT.Command != null) && (cmdT.Command.CommandTag == CMLCommand.cmlRESET))
                         {
@@ -294,7 +294,7 @@ namespace CMLWindowsService
                         }
                         else
                         {
-                            return new CMLProcessResult(false, new EVNACK(cmdT.EventNum).ToByteArray(), "Не удалось распознать сообщение COMMAND");
+                            return new CMLProcessResult(false, new EVNACK(cmdT.EventNum, CMLMessage[0]).ToByteArray(), "Не удалось распознать сообщение COMMAND");
                         }
                     }
                     catch (EVNACKException eex)
