@@ -187,8 +187,9 @@ namespace CMLWindowsService
                         _server.ConnectedDeviceClosed += this.OnConnectedDeviceClosed;
                     }
 
-                    CreateEvManMessenger();
+                    // The watchdog timer exists before the messenger, whose handlers stop it.
                     CreateEvManTimeoutTimer();
+                    CreateEvManMessenger();
                     logger.Info("Служба запущена");
                 }
                 else
@@ -367,6 +368,8 @@ namespace CMLWindowsService
         {
             //Сбросили таймер и отправляем сообщение
             m_evManTimeoutTimer.Stop();
+            // The NAK answers the line that was sent, so sending is allowed again.
+            m_allowSendToEvMan = true;
             // Resends the head. The watchdog restarts after it, so the resend gets a full 5 s.
             SendToEvMan();
             //Заводим его дальше
