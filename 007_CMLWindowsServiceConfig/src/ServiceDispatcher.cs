@@ -61,7 +61,7 @@ namespace CMLWindowsServiceConfig
 			catch (Exception ex)
 			{
 				_logger.Error("Не удалось подключиться к службе источника событий CML: {0}", ex.Message);
-				_cmlServiceController.Dispose();
+				_cmlServiceController?.Dispose();
 				_cmlServiceController = null;
 			}
 		}
@@ -82,7 +82,7 @@ namespace CMLWindowsServiceConfig
 			catch (Exception ex)
 			{
 				_logger.Error("Не удалось подключиться к службе источника событий Юпитер: {0}", ex.Message);
-				_jupiterServiceController.Dispose();
+				_jupiterServiceController?.Dispose();
 				_jupiterServiceController = null;
 			}
 		}
