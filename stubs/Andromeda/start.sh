@@ -49,7 +49,8 @@ Server Host=127.0.0.1
 Server Port=10003
 INI
 
-reg="$HOME/.mono/registry/CurrentUser/software/quariro/andromeda"
+home="${HOME:-$(getent passwd "$(id -u)" | cut -d: -f6)}"
+reg="$home/.mono/registry/CurrentUser/software/quariro/andromeda"
 mkdir -p "$reg"
 printf '<values><value name="InstallDir" type="string">%s</value></values>\n' "$installDir" > "$reg/values.xml"
 

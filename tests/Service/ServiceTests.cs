@@ -69,8 +69,7 @@ namespace Tests.Service
 
         void AssertLine(string pattern)
         {
-            string line = _evMan.NextLine();
-            Assert.True(line != null && Regex.IsMatch(line, "^" + pattern + "$"), string.Format("expected {0}, got {1}", pattern, line));
+            AssertLineOf(_evMan, pattern);
         }
 
         Device Authenticated(int port, uint accnum, byte[] idc, uint hwVersion = 1)
