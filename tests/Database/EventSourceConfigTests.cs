@@ -41,14 +41,14 @@ namespace Tests.Database
         public void ConnectionStringFollowsTheIniMask()
         {
             var ini = AndromedaIniFile.Instance;
-            string port = ini.GetIniFile().IniReadValue("SQLServer", "ServerName", null);
-            Assert.Equal(string.Format("Provider=PostgreSQL;Persist Security Info=True;Data Source={0};Initial Catalog=andromeda;User ID=postgres;Password=postgres;Network Library=tcp;", port),
+            string serverName = ini.GetIniFile().IniReadValue("SQLServer", "ServerName", null);
+            Assert.Equal(string.Format("Provider=PostgreSQL;Persist Security Info=True;Data Source={0};Initial Catalog=andromeda;User ID=postgres;Password=postgres;Network Library=tcp;", serverName),
                 ini.GetDBConnectionString());
 
             ini.WriteString("SQLServer", "SQLConnStringMask2", "Data Source=%s;Initial Catalog=%s;");
             try
             {
-                Assert.Equal("Data Source=PostgreSQL;Initial Catalog=" + port + ";", ini.GetDBConnectionString());
+                Assert.Equal("Data Source=PostgreSQL;Initial Catalog=" + serverName + ";", ini.GetDBConnectionString());
             }
             finally
             {

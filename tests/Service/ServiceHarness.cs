@@ -106,9 +106,7 @@ namespace Tests.Service
 
         public void Set(string field, object value)
         {
-            object target = Service;
-            FieldInfo info = typeof(CMLService).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic);
-            info.SetValue(target, value);
+            typeof(CMLService).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Service, value);
         }
 
         public T Get<T>(string field)
