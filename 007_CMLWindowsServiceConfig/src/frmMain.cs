@@ -149,6 +149,7 @@ namespace CMLWindowsServiceConfig
 					}
 				}
 
+				dgEventSources.AutoResizeColumns();
 				CheckControls();
 			}
 			catch (Exception ex)
