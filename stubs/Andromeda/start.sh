@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Stand-in for the monitoring centre's database host (stubs/Andromeda): starts PostgreSQL as the
-# postgres user on 127.0.0.1:$ANDROMEDA_PG_PORT when it is not running, creates the database afresh
-# from andromeda.sql, and writes Andromeda.ini and the Mono registry value InstallDir that point
-# the programs at it.
+# postgres user on 127.0.0.1:$ANDROMEDA_PG_PORT when nothing answers there, creates the database
+# afresh from andromeda.sql, and writes Andromeda.ini and the Mono registry value InstallDir that
+# point the programs at it.
 set -euo pipefail
 export PGOPTIONS="-c client_min_messages=warning"
 here="$(cd "$(dirname "$0")" && pwd)"
@@ -24,7 +24,10 @@ chmod 700 "$data"
 if [ ! -f "$data/PG_VERSION" ]; then
     as_postgres "$bin/initdb" -D "$data" -A trust -U postgres -E UTF8 >/dev/null
 fi
-if ! as_postgres "$bin/pg_ctl" -D "$data" status >/dev/null 2>&1; then
+if ! "$bin/pg_isready" -q -h 127.0.0.1 -p "$port"; then
+    # A server killed with the last session leaves its postmaster.pid, whose number a live process
+    # may have taken since.
+    rm -f "$data/postmaster.pid"
     as_postgres "$bin/pg_ctl" -D "$data" -l "$data/server.log" -w \
         -o "-p $port -c listen_addresses=127.0.0.1 -k /tmp" start >/dev/null
 fi
