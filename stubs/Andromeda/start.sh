@@ -25,7 +25,7 @@ if [ ! -f "$data/PG_VERSION" ]; then
     as_postgres "$bin/initdb" -D "$data" -A trust -U postgres -E UTF8 >/dev/null
 fi
 if ! "$bin/pg_isready" -q -h 127.0.0.1 -p "$port"; then
-    # A server killed with the last session leaves its postmaster.pid, whose number a live process
+    # A server that was killed, not stopped, leaves its postmaster.pid, whose number a live process
     # may have taken since.
     rm -f "$data/postmaster.pid"
     as_postgres "$bin/pg_ctl" -D "$data" -l "$data/server.log" -w \
