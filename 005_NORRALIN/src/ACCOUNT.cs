@@ -69,7 +69,7 @@ namespace NORRALIN
             get
             {
                 StringBuilder result = new StringBuilder();
-                foreach (byte b in m_IDC)
+                foreach (byte b in m_IDC ?? new byte[0])
                 {
                     result.AppendFormat("{0:X2}", b);
                 }
@@ -429,6 +429,14 @@ namespace NORRALIN
             {
                 comm.Add(8);
                 dataBuf = m_IDC;
+                comm.AddRange(CMLLengthProcessor.ProcessLengthForSending(dataBuf.Length));
+                comm.AddRange(dataBuf);
+            }
+
+            if (m_CSN > 0)
+            {
+                comm.Add(12);
+                dataBuf = CMLByteConverter.GetBytes(m_CSN);
                 comm.AddRange(CMLLengthProcessor.ProcessLengthForSending(dataBuf.Length));
                 comm.AddRange(dataBuf);
             }

@@ -156,11 +156,10 @@ namespace NORRALIN
                 }
             }
 
-            // A reply built here keeps only the result; any VALUE time that was parsed is not
-            // passed to the result-only constructor.
+            // A reply keeps the VALUE time when one was parsed (offset is only set by that field).
             if (commandType == CMLCommandType.NoCommandType)
             {
-                return new CMLCmdTIME(commandResult);
+                return offset > 0 ? new CMLCmdTIME(commandResult, time) : new CMLCmdTIME(commandResult);
             }
             return new CMLCmdTIME(commandType, time);
         }

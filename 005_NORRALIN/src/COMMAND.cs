@@ -115,6 +115,8 @@ namespace NORRALIN
                             case CMLCommand.PING:
                                 command = CMLCmdPING.FromByteArray(data.ToArray());
                                 break;
+                            default:
+                                throw new EVNACKException(eventNum, input[start]);
                         }
                         data.Clear();
                         data = null;
@@ -126,7 +128,7 @@ namespace NORRALIN
                     }
                     start += len;
                 }
-                if (eventNum >= 0)
+                if (eventNum > 0)
                 {
                     try
                     {

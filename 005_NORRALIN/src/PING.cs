@@ -46,7 +46,10 @@ namespace NORRALIN
                 }
                 // A length byte above 127 means a two-byte length, so data starts three bytes past
                 // the tag instead of two.
-                dataStartIndex += input[dataStartIndex + 1] > 127 ? 3 : 2;
+                if (dataStartIndex >= 0)
+                {
+                    dataStartIndex += input[dataStartIndex + 1] > 127 ? 3 : 2;
+                }
                 if (dataStartIndex >= 0)
                 {
                     byte[] byteEvNum = new byte[4];

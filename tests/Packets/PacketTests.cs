@@ -13,10 +13,11 @@ namespace Tests.Packets
         [Fact]
         public void AccountWithIdcAndImeiRoundTrips()
         {
-            var sent = new ACCOUNT(1234, 0, 2, 65541, 7, 512, "356938035643809", Idc);
+            var sent = new ACCOUNT(1234, 42, 2, 65541, 7, 512, "356938035643809", Idc);
             var got = ACCOUNT.FromByteArray(sent.ToByteArray(), true);
 
             Assert.Equal(1234u, got.ACCNUM);
+            Assert.Equal(42u, got.CSN);
             Assert.Equal(2u, got.TYPE);
             Assert.Equal(65541u, got.HWVERSION);
             Assert.Equal(7u, got.SWVERSION);
@@ -34,6 +35,7 @@ namespace Tests.Packets
 
             Assert.True(got.HasTime);
             Assert.False(got.HasIDC);
+            Assert.Equal("", got.IDCAsString);
             Assert.Equal(now, got.Time.ToDateTime());
         }
 
@@ -67,6 +69,11 @@ namespace Tests.Packets
             Assert.Equal(CMLEventTag.COMMAND, cmdAck.EventTag);
             Assert.Equal(CMLCommand.TIME, cmdAck.Command.CommandTag);
             Assert.Equal(CMLCommandResult.OK, cmdAck.Command.CommandResult);
+            Assert.False(cmdAck.Command.HasValue);
+
+            var time = cml_time.FromDateTime(new DateTime(2024, 5, 1, 12, 0, 0));
+            var timeAck = EVACK.FromByteArray(new EVACK(9, CMLEventTag.COMMAND, new CMLCmdTIME(CMLCommandResult.OK, time)).ToByteArray(), true);
+            Assert.Equal(time.Seconds, ((cml_time)timeAck.Command.GetValue()).Seconds);
 
             var nack = EVNACK.FromByteArray(new EVNACK(5, 0x30).ToByteArray(), true);
             Assert.Equal(5u, nack.EventNum);
