@@ -93,7 +93,9 @@ namespace CMLWindowsServiceConfig
 		public bool RestartJupiterService()
 		{
 			// Only a running service is restarted; a null controller or a stopped, paused or
-			// pending service returns false without touching it.
+			// pending service returns false without touching it. Status is read afresh, since the
+			// service may have been started or stopped since the tool connected.
+			_jupiterServiceController?.Refresh();
 			if (_jupiterServiceController != null && _jupiterServiceController.Status == ServiceControllerStatus.Running)
 			{
 				try
@@ -136,6 +138,7 @@ namespace CMLWindowsServiceConfig
 		/// </summary>
 		public bool RestartCmlService()
 		{
+			_cmlServiceController?.Refresh();
 			if (_cmlServiceController != null && _cmlServiceController.Status == ServiceControllerStatus.Running)
 			{
 				try
