@@ -45,6 +45,17 @@ namespace Tests.Database
             Assert.Equal(string.Format("Provider=PostgreSQL;Persist Security Info=True;Data Source={0};Initial Catalog=andromeda;User ID=postgres;Password=postgres;Network Library=tcp;", serverName),
                 ini.GetDBConnectionString());
 
+            string path = ini.GetIniFile().Path, text = File.ReadAllText(path);
+            File.WriteAllText(path, text.Replace("UserPassword=postgres", ""));
+            try
+            {
+                Assert.Contains(";Password=;", ini.GetDBConnectionString());
+            }
+            finally
+            {
+                File.WriteAllText(path, text);
+            }
+
             ini.WriteString("SQLServer", "SQLConnStringMask2", "Data Source=%s;Initial Catalog=%s;");
             try
             {

@@ -41,11 +41,13 @@ namespace AndromedaConfigDotNet
         {
             get
             {
+                // Filled before it is published, so no thread sees it half filled.
                 if (_possibleTypes == null)
                 {
-                    _possibleTypes = new Dictionary<int, ChannelType>();
-                    _possibleTypes.Add(_ethernet.Index, _ethernet);
-                    _possibleTypes.Add(_gprs.Index, _gprs);
+                    var types = new Dictionary<int, ChannelType>();
+                    types.Add(_ethernet.Index, _ethernet);
+                    types.Add(_gprs.Index, _gprs);
+                    _possibleTypes = types;
                 }
                 return _possibleTypes;
             }

@@ -105,10 +105,9 @@ namespace AndromedaEventSourceConfig
                     }
                     catch (Exception ex)
                     {
-                        // Any failure is logged and turned into a null connection, so callers must
-                        // check for null.
+                        // Any failure is logged and handed on to the caller.
                         logger.Error(ex.ToString());
-                        return null;
+                        throw;
                     }
                 }
             }

@@ -20,7 +20,8 @@ namespace AndromedaEventSourceConfig
         {
             get { return m_instance; }
         }
-        const string PasswordA28 = "<default-db-password>";
+        // No password is built in: an ini without UserPassword gives an empty one.
+        const string PasswordA28 = "";
         const string SQLConnStringMaskDefault = "Provider=%s;Persist Security Info=True;Data Source=%s;Initial Catalog=%s;User ID=%s;Password=%s;Network Library=%s;";
         const string SQLServerSection = "SQLServer";
         const string SQLEnabledIdent = "Enabled";

@@ -381,7 +381,8 @@ namespace AndromedaEventSourceConfig
 
             // A trailing ';' is added so that every entry, the last one included, ends in a
             // separator that the loop can cut on. For example, "Port=5000" becomes "Port=5000;".
-            paramsSource = paramsSource.EndsWith(";") ? paramsSource : string.Format("{0};", paramsSource);
+            // An empty string has no entries and leaves every default.
+            paramsSource = paramsSource.Length == 0 || paramsSource.EndsWith(";") ? paramsSource : string.Format("{0};", paramsSource);
             while (paramsSource.Length > 0)
             {
                 // Each pass reads the text up to the first ';'. An entry without '=' makes IndexOf

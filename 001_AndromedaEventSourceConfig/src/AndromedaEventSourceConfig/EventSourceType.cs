@@ -121,11 +121,13 @@ namespace AndromedaEventSourceConfig
             {
                 // A new type has to be added here as well, or it will not appear in the lookup by
                 // Id.
+                // It is filled before it is published, so no thread sees it half filled.
                 if (_existsEventSourceTypes == null)
                 {
-                    _existsEventSourceTypes = new Dictionary<Guid, EventSourceType>();
-                    _existsEventSourceTypes[CmlEventSourceType.Id] = CmlEventSourceType;
-                    _existsEventSourceTypes[JupiterEventSourceType.Id] = JupiterEventSourceType;
+                    var types = new Dictionary<Guid, EventSourceType>();
+                    types[CmlEventSourceType.Id] = CmlEventSourceType;
+                    types[JupiterEventSourceType.Id] = JupiterEventSourceType;
+                    _existsEventSourceTypes = types;
                 }
                 return _existsEventSourceTypes;
             }
