@@ -12,8 +12,9 @@ namespace Tests.Jupiter
     public class JupiterHelperTests
     {
         [Theory]
-        [InlineData("d2024/05/01t12:30:00 Взлом ШЛ12 РЗД3", "E137", 3, 12)]   // " Взлом " stands before " Взлом ШЛ"
+        [InlineData("d2024/05/01t12:30:00 Взлом ШЛ12 РЗД3", "E130", 3, 12)]
         [InlineData("d2024/05/01t12:30:00 Пожар ШЛ7", "E110", 0, 7)]
+        [InlineData("d2024/05/01t12:30:00 Внимание Пожар ШЛ7", "E118", 0, 7)]
         [InlineData("d2024/05/01t12:30:00 Взятие РЗД2 ПЛЗ15", "R400", 2, 15)]
         public void ParseTakesTheFirstMatchingCodeTheDatePartAndZone(string text, string code, int part, int zone)
         {

@@ -308,8 +308,10 @@ namespace QuariRo.Jupiter.Common
                     }
                 }
 
-                // Определение каких объектов из быстрого перечня более нет в базе и удаление их
+                // Определение каких объектов из быстрого перечня более нет в базе и удаление их;
+                // a load by id can only tell that of the panel with that id.
                 var removedPanelIds = panels.Keys
+                    .Where(panelId => string.IsNullOrEmpty(id) || panelId == id.Replace('-', ' '))
                     .Except(dataSet.JupiterDevice.Select(deviceRow => deviceRow.JupiterDeviceId))
                     .ToArray();
                 foreach (var removedPanelId in removedPanelIds)
@@ -349,6 +351,12 @@ namespace QuariRo.Jupiter.Common
                 // The original exception is logged but not passed on; callers only get a bare
                 // InvalidOperationException.
                 throw new InvalidOperationException();
+            }
+            finally
+            {
+                adapter.Dispose();
+                cmd.Dispose();
+                connection.Dispose();
             }
         }
     }

@@ -38,11 +38,12 @@ namespace QuariRo.Jupiter.Common
                     // The list is built lazily without locking, so two threads reading it for the
                     // first time may each build it.
                     _entries = new List<EventCodeRegex>();
-                    // Order matters: Parse takes the first pattern that matches. A broad pattern
-                    // placed earlier wins over a more specific later one. For example, " Взлом "
-                    // comes before " Взлом ШЛ", and " Пожар ШЛ" comes before " Внимание Пожар ШЛ".
+                    // Order matters: Parse takes the first pattern that matches, so a specific
+                    // pattern stands before a broader one that its text also matches. For example,
+                    // " Взлом ШЛ" comes before " Взлом ", and " Внимание Пожар ШЛ" before " Пожар ШЛ".
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E430", Expr = new Regex(" Изменение настроек | Izmenenie nastroek ") });
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E461", Expr = new Regex(" Подбор ключа | Podbor klyucha ") });
+                    _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E130", Expr = new Regex(" Взлом ШЛ| Vzlom SHL") });
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E137", Expr = new Regex(" Взлом | Vzlom ") });
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "R137", Expr = new Regex(" Закрытие корпуса | Zakrytie korpusa ") });
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E305", Expr = new Regex(" Перезапуск Вер.| Perezapusk Ver.") });
@@ -52,11 +53,10 @@ namespace QuariRo.Jupiter.Common
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "R302", Expr = new Regex(" Восстановление аккумулятора | Vosstanovlenie akkumulyatora ") });
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E140", Expr = new Regex(" Тревога ШЛ| Trevoga SHL") });
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "R130", Expr = new Regex(" Восстановление ШЛ| Vosstanovlenie SHL") });
-                    _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E130", Expr = new Regex(" Взлом ШЛ| Vzlom SHL") });
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E141", Expr = new Regex(" Обрыв ШЛ| Obryv SHL") });
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E142", Expr = new Regex(" Замыкание ШЛ| Zamykanie SHL") });
-                    _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E110", Expr = new Regex(" Пожар ШЛ| Pozhar SHL") });
                     _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E118", Expr = new Regex(" Внимание Пожар ШЛ| Vnimanie Pozhar SHL") });
+                    _entries.Add(new ContactIdConverter.EventCodeRegex { EventCode = "E110", Expr = new Regex(" Пожар ШЛ| Pozhar SHL") });
                     // The parentheses and dots in these patterns are regex syntax, not literal
                     // text. Here "(ПЕРЕОПРОС)" is a group, so the text must contain the word
                     // without the brackets.

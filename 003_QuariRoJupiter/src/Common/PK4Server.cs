@@ -293,10 +293,9 @@ namespace QuariRo.Jupiter.Common
 								break;
 
 							TimeSpan span = DateTime.Now - orightLtime;
-							// TimeSpan.Seconds is only the seconds part (0-59), not the total
-							// elapsed time, so a wait of 65 seconds reads as 5. A NAK sets Resent,
-							// which makes the message go out again on every 100 ms pass.
-							if (span.Seconds > 5 || message.Resent)
+							// Sent again 5 seconds after the last attempt, or at once after a NAK,
+							// whose Resent flag is cleared with the resend.
+							if (span.TotalSeconds > 5 || message.Resent)
 							{
 								try
 								{
@@ -306,6 +305,7 @@ namespace QuariRo.Jupiter.Common
 											body, 0, body.Length, OnMessageSent, ss);
 										
 										orightLtime = DateTime.Now;
+										message.Resent = false;
 									}
 								}
 								catch (Exception ex)
@@ -394,11 +394,22 @@ namespace QuariRo.Jupiter.Common
 									EnqueueToPanel(data);
 								}
 							}
+							else
+							{
+								// The server closed the connection: connect again.
+								_notificationServerConnected = false;
+								TryNotificationServerConnect();
+							}
 						}
 					}
 					catch (Exception ex)
 					{
 						AppendToLogInfo(ex.GetBaseException().Message);
+						if (!_notificationServerClient.Connected)
+						{
+							_notificationServerConnected = false;
+							TryNotificationServerConnect();
+						}
 					}
 					finally
 					{
@@ -508,6 +519,9 @@ namespace QuariRo.Jupiter.Common
 				_notificationConnectThread.Abort();
 			}
 
+			_guardCenterClient?.Close();
+			_notificationServerClient?.Close();
+
 			if (_listener != null)
 			{
 				_listener.Dispose();
@@ -566,6 +580,7 @@ namespace QuariRo.Jupiter.Common
 				foreach (var commandMessage in panel.SendQueue.Where(message => message.Command.Number == ack.Number && !message.HasAck))
 				{
 					commandMessage.HasAck = true;
+					commandMessage.RemoveFlag = true;
 					SendSystemMessage("ZZUE", commandMessage.ObjectNumber);
 				}
 			}
@@ -688,10 +703,11 @@ namespace QuariRo.Jupiter.Common
 						}
 
 						// A command is sent only to a panel with a known address that counts as
-						// current now.
+						// current now, and only while it has not expired.
 						if (panel.EndPoint != null
 							&& panel.IsActual(DateTime.Now)
-							&& !commandMessage.HasAck)
+							&& !commandMessage.HasAck
+							&& !commandMessage.RemoveFlag)
 						{
 							if (commandMessage.SentTime == null)
 							{

@@ -16,7 +16,7 @@ namespace QuariRo.Jupiter.Protocol
             package.Body = body;
             package.Number = number;
             package.PackageType = SubPackageType.DateTimeResponce;
-            package.Size = (byte) body.Body.Length;
+            package.Size = (byte) (body.Body.Length + 1);
             return package;
         }
 
