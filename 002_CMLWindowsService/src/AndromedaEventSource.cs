@@ -17,7 +17,6 @@ namespace CMLWindowsService
     /// </summary>
     class AndromedaEventSource : IDisposable
     {
-        private const string DEFAULT_MASTERKEY = "CML_Protocol_Default_Crypt_Password";
         private EventSourceConfig _config;
         private CMLServer _server;
         private Logger _logger;
@@ -36,7 +35,8 @@ namespace CMLWindowsService
             // Removing a device from the list closes its server connection through DeviceRemoved.
             _devices.DeviceRemoved += new DeviceRemovedEventHandler(DeviceRemoved);
 
-            _server = new CMLServer(baseConfig, DEFAULT_MASTERKEY, 25);
+            // The protocol's master key is a setting of the installation, not of the program.
+            _server = new CMLServer(baseConfig, AndromedaIniFile.Instance.ReadString("Network Parameters", "CML Master Key", String.Empty), 25);
 
             _logger = NLog.LogManager.GetLogger(String.Format("CMLServer-{0}{1}", ((baseConfig.Host == "0.0.0.0")?String.Empty:String.Format("{0}-", baseConfig.Host)), baseConfig.Port));
         }
@@ -121,7 +121,7 @@ namespace CMLWindowsService
             {
                 ConnectedDeviceEventArgs arg = new ConnectedDeviceEventArgs() {Device=device};
                 
-                ConnectedDeviceClosed(this, arg);
+                handler(this, arg);
             }
         }
 

@@ -10,6 +10,7 @@ using Amib.Threading;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using AndromedaEventSourceConfig;
 using CMLNetwork;
 using NORRALIN;
@@ -43,6 +44,9 @@ namespace CMLWindowsService
         private SmartThreadPool m_cmlProcessor;
         private EvManMessenger m_evManMessenger;
         private bool m_allowSendToEvMan;
+        // Taken by SendToEvMan and EvManConfirmReceive, so a line goes out and closes the gate
+        // before another thread can send the head again or a receipt can open the gate.
+        private readonly object m_evManSendLock = new object();
         private Dictionary<uint, DateTime> m_DisconnectedDevices;
         private Dictionary<uint, DateTime> m_ReconnectedDevices;
 
@@ -144,6 +148,9 @@ namespace CMLWindowsService
                             {
                                 logger.Error("Интерфейс {0} больше не доступен", config.Host);
                                 badHost = true;
+                                // It is started on 0.0.0.0 instead, so no other source may hold
+                                // that port there.
+                                anotherListenerExist = configs.Count(w => ((w.Host == config.Host || w.Host == "0.0.0.0") && w.Port == config.Port && w.EventSourceId != config.EventSourceId)) == 0;
                             }
                             else
                             {
@@ -238,6 +245,9 @@ namespace CMLWindowsService
                     m_checkSocketsTimer.Dispose();
                     m_checkSocketsTimer = null;
                 }
+                // OnStart creates these anew.
+                m_checkConnectedDevicesTimer?.Stop();
+                m_SendCMLCommandTimer?.Stop();
 
                 // Disconnect failures are swallowed so the sources below are still disposed.
                 try
@@ -251,6 +261,7 @@ namespace CMLWindowsService
                 { 
 
                 }
+                m_evManTimeoutTimer?.Stop();
 
                 if (_servers != null)
                 {
@@ -456,16 +467,19 @@ namespace CMLWindowsService
             //Получили квитанцию
             logger.Trace("Получена квитанция");
             
-            m_evManTimeoutTimer.Stop();
-            //так как пришло подтверждение - значит проблем не выявилось, разрешаем отправлять дальше.
-            m_allowSendToEvMan = true;
-
-            if (m_eventsForEvMan != null && m_eventsForEvMan.Count > 0)
+            lock (m_evManSendLock)
             {
-                // The confirmed line is always the head, since only the head is sent. The next one
-                // goes out right after.
-                m_eventsForEvMan.RemoveAt(0);
-                SendToEvMan();
+                m_evManTimeoutTimer.Stop();
+                //так как пришло подтверждение - значит проблем не выявилось, разрешаем отправлять дальше.
+                m_allowSendToEvMan = true;
+
+                if (m_eventsForEvMan != null && m_eventsForEvMan.Count > 0)
+                {
+                    // The confirmed line is always the head, since only the head is sent. The next one
+                    // goes out right after.
+                    m_eventsForEvMan.RemoveAt(0);
+                    SendToEvMan();
+                }
             }
         }
 
@@ -475,9 +489,12 @@ namespace CMLWindowsService
         /// </summary>
         private void SendToEvMan()
         {
-            if (m_eventsForEvMan != null && m_evManMessenger.Connected && m_eventsForEvMan.Count > 0 && m_allowSendToEvMan)
+            lock (m_evManSendLock)
             {
-                m_evManMessenger.SendToServer(m_eventsForEvMan[0]);
+                if (m_eventsForEvMan != null && m_evManMessenger.Connected && m_eventsForEvMan.Count > 0 && m_allowSendToEvMan)
+                {
+                    m_evManMessenger.SendToServer(m_eventsForEvMan[0]);
+                }
             }
         }
         #endregion
@@ -540,6 +557,7 @@ namespace CMLWindowsService
         /// Marks an object whose old connection is being replaced. CheckReconnectedDevice drops the
         /// mark once more than m_ReconnectFilterInterval seconds have passed.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void DeviceReconnected(uint objectNumber)
         {
             // Remove then Add refreshes the timestamp. Dictionary.Add alone would throw
@@ -554,6 +572,7 @@ namespace CMLWindowsService
             logger.Info("DeviceReconnected: Объект {0} добавлен в фильтр повторных подключений", objectNumber);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void DeviceConnected(uint objectNumber)
         {
             DateTime dateToRemoveDeviceFromList;
@@ -583,6 +602,7 @@ namespace CMLWindowsService
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void DeviceDisconnected(uint objectNumber)
         {
             // A disconnect marked by DeviceReconnected only clears the mark and leaves the
@@ -623,6 +643,7 @@ namespace CMLWindowsService
         /// Runs every 5 s. For objects away longer than m_DisconnectFilterInterval it sends ZZWF
         /// stamped with the disconnect time.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckDisconnectedDevice()
         {
             try
@@ -649,6 +670,7 @@ namespace CMLWindowsService
             }
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckReconnectedDevice()
         {
             try

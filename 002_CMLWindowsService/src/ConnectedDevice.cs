@@ -163,8 +163,8 @@ namespace CMLWindowsService
         {
             get 
             {
-                // Reads the activity time without the lock that LastActivity uses.
-                int res = (int)(DateTime.Now - _lastActivityDateTime).TotalSeconds;
+                // Reads the activity time under the lock, through LastActivity.
+                int res = (int)(DateTime.Now - LastActivity).TotalSeconds;
                 return (res > _pingPeriodInSec); 
             }
         }

@@ -61,7 +61,7 @@ namespace CMLWindowsService
                 conn.Close();
 
 
-                if (command.Parameters["checkResult"].Value != null)
+                if (command.Parameters["checkResult"].Value != null && command.Parameters["checkResult"].Value != DBNull.Value)
                 {
                     // The cast requires the provider to return a boxed Int32.
                     retVal = (int)command.Parameters["checkResult"].Value;
@@ -114,7 +114,7 @@ namespace CMLWindowsService
                 command.ExecuteNonQuery();
                 conn.Close();
 
-                if (command.Parameters["checkResult"].Value != null)
+                if (command.Parameters["checkResult"].Value != null && command.Parameters["checkResult"].Value != DBNull.Value)
                 {
                     retVal = (int)command.Parameters["checkResult"].Value;
                 }
@@ -160,7 +160,7 @@ namespace CMLWindowsService
 
                 command.ExecuteNonQuery();
 
-                if (command.Parameters["ObjectId"].Value != null)
+                if (command.Parameters["ObjectId"].Value != null && command.Parameters["ObjectId"].Value != DBNull.Value)
                 {
                     ObjectID = (int)command.Parameters["ObjectId"].Value;
                 }
@@ -222,12 +222,12 @@ namespace CMLWindowsService
                 command.ExecuteNonQuery();
                 conn.Close();
 
-                if (command.Parameters["CommandType"].Value != null)
+                if (command.Parameters["CommandType"].Value != null && command.Parameters["CommandType"].Value != DBNull.Value)
                 {
                     CMLCommandType = (int)command.Parameters["CommandType"].Value;
                 }
 
-                if (command.Parameters["CommandIntArg1"].Value != null)
+                if (command.Parameters["CommandIntArg1"].Value != null && command.Parameters["CommandIntArg1"].Value != DBNull.Value)
                 {
                     CMLCommandArg = (int)command.Parameters["CommandIntArg1"].Value;
                 }
@@ -279,7 +279,7 @@ namespace CMLWindowsService
                 command.ExecuteNonQuery();
                 conn.Close();
 
-                if (command.Parameters["ObjectNumber"].Value != null)
+                if (command.Parameters["ObjectNumber"].Value != null && command.Parameters["ObjectNumber"].Value != DBNull.Value)
                 {
                     ObjectNumber = (int)command.Parameters["ObjectNumber"].Value;
                 }

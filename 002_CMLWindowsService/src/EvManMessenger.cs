@@ -134,12 +134,16 @@ namespace CMLWindowsService
                     m_received = new List<byte>();
 
                     IPEndPoint _serverToConnect = new IPEndPoint(ip, m_port);
+                    // A socket that a Disconnect or a failed attempt left behind cannot connect
+                    // again, so each attempt starts on a new one.
+                    if (m_sock == null || !m_sock.Connected)
+                    {
+                        m_sock?.Close();
+                        CreateSocket();
+                    }
                     m_sock.Blocking = false;
 
                     AsyncCallback _connectCallBack = new AsyncCallback(OnConnect);
-
-                    if (m_sock == null)
-                        CreateSocket();
 
                     // The socket is passed as the async state so that OnConnect and the receive
                     // callbacks work on the socket that started this attempt.
@@ -342,13 +346,15 @@ namespace CMLWindowsService
                                     OnEvManNetworkDisconnected(new EventArgs());
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
                         // Any failure while finishing the read is reported as a disconnect, not as
-                        // a network exception.
+                        // a network exception; but a socket that a local Disconnect closed fails
+                        // its pending read with ObjectDisposedException, and that is no drop.
                         Disconnect();
-                        if (OnEvManNetworkDisconnected != null)
-                            OnEvManNetworkDisconnected(new EventArgs());
+                        if (!(ex is ObjectDisposedException))
+                            if (OnEvManNetworkDisconnected != null)
+                                OnEvManNetworkDisconnected(new EventArgs());
                     }
                 }
                 else

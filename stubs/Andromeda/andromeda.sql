@@ -114,9 +114,10 @@ BEGIN
     END IF;
 END $$;
 
+-- NULL when no object has that number.
 CREATE FUNCTION dbo.GetObjectIdByNumber(objectNumber integer, OUT ObjectId integer)
 LANGUAGE sql AS $$
-    SELECT COALESCE((SELECT o.ObjectId FROM dbo.Object o WHERE o.ObjectNumber = GetObjectIdByNumber.objectNumber), 0)
+    SELECT o.ObjectId FROM dbo.Object o WHERE o.ObjectNumber = GetObjectIdByNumber.objectNumber
 $$;
 
 CREATE FUNCTION dbo.ModifyObjectTransmitter(p_objectId integer, p_transmitterId text, p_csn bigint,
@@ -127,7 +128,7 @@ RETURNS void LANGUAGE sql AS $$
     WHERE ObjectId = p_objectId
 $$;
 
--- Takes the oldest queued command of the device off the queue; 0 and 0 when there is none.
+-- Takes the oldest queued command of the device off the queue; NULL and NULL when there is none.
 CREATE FUNCTION dbo.CMLCommandGetQueue(DeviceIDC text, OUT CommandType integer, OUT CommandIntArg1 integer)
 LANGUAGE plpgsql AS $$
 DECLARE c dbo.CMLCommandQueue;
@@ -136,18 +137,18 @@ BEGIN
     WHERE q.CommandId = (SELECT MIN(x.CommandId) FROM dbo.CMLCommandQueue x
                          WHERE x.DeviceIDC = CMLCommandGetQueue.DeviceIDC)
     RETURNING * INTO c;
-    CommandType := COALESCE(c.CommandType, 0);
-    CommandIntArg1 := COALESCE(c.CommandIntArg1, 0);
+    CommandType := c.CommandType;
+    CommandIntArg1 := c.CommandIntArg1;
 END $$;
 
--- The object number of that part of a split object, 0 when there is none.
+-- The object number of that part of a split object, NULL when there is none.
 CREATE FUNCTION dbo.GetObjectNumberAsPart(TransmitterID text, TransObjNumber integer, TransPartNumber integer,
                                           OUT ObjectNumber integer)
 LANGUAGE sql AS $$
-    SELECT COALESCE((SELECT o.ObjectNumber FROM dbo.ObjectPart p JOIN dbo.Object o ON o.ObjectId = p.ObjectId
-                     WHERE p.TransmitterId = GetObjectNumberAsPart.TransmitterID
-                       AND p.TransObjNumber = GetObjectNumberAsPart.TransObjNumber
-                       AND p.TransPartNumber = GetObjectNumberAsPart.TransPartNumber), 0)
+    SELECT o.ObjectNumber FROM dbo.ObjectPart p JOIN dbo.Object o ON o.ObjectId = p.ObjectId
+    WHERE p.TransmitterId = GetObjectNumberAsPart.TransmitterID
+      AND p.TransObjNumber = GetObjectNumberAsPart.TransObjNumber
+      AND p.TransPartNumber = GetObjectNumberAsPart.TransPartNumber
 $$;
 
 -- Sample rows

@@ -50,6 +50,7 @@ Event Server Host=127.0.0.1
 Event Server Port=$evManPort
 Server Host=127.0.0.1
 Server Port=10003
+CML Master Key=CML_Protocol_Default_Crypt_Password
 INI
 
 home="${HOME:-$(getent passwd "$(id -u)" | cut -d: -f6)}"

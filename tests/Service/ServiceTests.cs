@@ -83,8 +83,10 @@ namespace Tests.Service
         [Fact]
         public void StartListensOnEachEnabledCmlSourceAndConnectsTheEventManager()
         {
+            // A source whose interface this machine lacks listens on 0.0.0.0 instead.
+            AndromedaDatabase.Scalar("INSERT INTO dbo.EventSource (EventSourceTypeId, Name, Enabled, Params) VALUES ('c814715a-a83b-4ab4-b181-8e517da02f7c', 'CML GSM 3', true, 'Host=192.0.2.7;Port=18203')");
             Start();
-            foreach (int port in new[] { Source1, Source2 })
+            foreach (int port in new[] { Source1, Source2, 18203 })
             {
                 using (var probe = new TcpClient())
                 {
@@ -187,7 +189,20 @@ namespace Tests.Service
                 device.Send(Event(7, 0x1130, 1, 5, time));
 
                 Assert.Equal("5035 180012411130000005" + Stamp(time), _evMan.NextLine());
+
+                // A part that maps to no object goes out with its own part.
+                device.Send(Event(8, 0x1130, 2, 5, time.AddSeconds(1)));
+
+                Assert.Equal("5035 180012401130002005" + Stamp(time.AddSeconds(1)), _evMan.NextLine());
             }
+        }
+
+        [Fact]
+        public void NullOutputsOfTheProceduresLeaveTheDefaults()
+        {
+            CMLWindowsService.DBWorker.RegisterTransmitterID(7777, "F0F1F2F3F4F5F6F7F8F9FAFB", 0, 0, 0);
+            CMLWindowsService.DBWorker.CMLCommandGetQueue("F0F1F2F3F4F5F6F7F8F9FAFB", out int command, out int argument);
+            Assert.Equal(new[] { 0, 0 }, new[] { command, argument });
         }
 
         [Theory]
