@@ -7,7 +7,7 @@ bash scripts/install.sh
 export MONO_IOMAP=all
 bash stubs/Andromeda/start.sh
 dotnet build CMLEventSource.slnx -nologo -v q
-cd 007_CMLWindowsServiceConfig/bin/Debug/net48
+cd CMLWindowsServiceConfig/bin/Debug/net48
 if [ -n "${DISPLAY:-}" ]; then
     mono CMLWindowsServiceConfig.exe
 else

@@ -10,5 +10,5 @@ dotnet build CMLEventSource.slnx -nologo -v q
 mono stubs/EventManager/bin/Debug/net48/EventManager.exe &
 evman=$!
 trap 'kill $evman' EXIT
-cd 002_CMLWindowsService/bin/Debug/net48
+cd CMLWindowsService/bin/Debug/net48
 mono CMLWindowsService.exe /console
