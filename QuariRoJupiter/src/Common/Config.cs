@@ -325,12 +325,8 @@ namespace QuariRo.Jupiter.Common
                     var objectNumber = row.ObjectId;
                     var panelId = row.JupiterDeviceId;
                     var panelKey = row.DeviceKey;
-                    var num = row.Number;
-                    if (row.IsParamsNull() == false)
-                    {
-                        var str = row.Params;
-                    }
-                    var source = Panel.Parse(panelId, panelKey, num, objectNumber);
+                    var number = row.Number;
+                    var source = Panel.Parse(panelId, panelKey, number, objectNumber);
                     // An existing panel is updated in place through Assign, so outside references
                     // to it stay valid.
                     if (panels.ContainsKey(source.PanelId))

@@ -385,9 +385,9 @@ namespace QuariRo.Jupiter.Common
 								EventManagerNotification data =
 									EventManagerNotification.Parse(notification);
 
-								// Only notifications of data type 0x46 that parsed without error
+								// Only command requests that parsed without error
 								// become panel commands; all others are ignored.
-								if (!data.ErrorState && data.DataType == 0x46)
+								if (!data.ErrorState && data.DataType == EventManagerNotification.CommandRequestDataType)
 								{
 									AppendToLogInfo(ByteHelper.ArrayToString(notification));
 

@@ -44,8 +44,8 @@ namespace QuariRo.Jupiter.Protocol
 		/// </summary>
 		public static bool Equals(byte[] arr1, byte[] arr2)
 		{
-			if (arr1.Length != arr2.Length) return false 
-;			 
+			if (arr1.Length != arr2.Length) return false;
+
 			for (int i = 0; i < arr1.Length; i++)
 			{
 			    if (arr1[i] != arr2[i])

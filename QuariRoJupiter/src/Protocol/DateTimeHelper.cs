@@ -10,20 +10,20 @@ namespace QuariRo.Jupiter.Protocol
         /// </summary>
         public static DateTime DecodeText(string text)
         {
-            string[] strArray = text.Split(new char[] { 't' });
-            string[] strArray2 = strArray[0].Split(new char[] { '/' });
-            int year = Convert.ToInt32(strArray2[0].Replace("d", ""));
+            string[] dateAndTime = text.Split(new char[] { 't' });
+            string[] dateParts = dateAndTime[0].Split(new char[] { '/' });
+            int year = Convert.ToInt32(dateParts[0].Replace("d", ""));
             // Two-digit years are taken as 2000-based, so "d24" gives 2024.
             if (year < 100)
             {
-                year += 0x7d0;
+                year += 2000;
             }
-            int month = Convert.ToInt32(strArray2[1]);
-            int day = Convert.ToInt32(strArray2[2]);
-            string[] strArray3 = strArray[1].Split(new char[] { ':' });
-            int hour = Convert.ToInt32(strArray3[0]);
-            int minute = Convert.ToInt32(strArray3[1]);
-            int second = Convert.ToInt32(strArray3[2]);
+            int month = Convert.ToInt32(dateParts[1]);
+            int day = Convert.ToInt32(dateParts[2]);
+            string[] timeParts = dateAndTime[1].Split(new char[] { ':' });
+            int hour = Convert.ToInt32(timeParts[0]);
+            int minute = Convert.ToInt32(timeParts[1]);
+            int second = Convert.ToInt32(timeParts[2]);
             return new DateTime(year, month, day, hour, minute, second);
         }
 
@@ -38,8 +38,7 @@ namespace QuariRo.Jupiter.Protocol
 
         public static string GetDateStamp()
         {
-            DateTime now = DateTime.Now;
-            return EncodeText(now);
+            return EncodeText(DateTime.Now);
         }
     }
 }

@@ -7,13 +7,12 @@ namespace QuariRo.Jupiter.Protocol
         /// </summary>
         public static Subpackage CreateDateTimeRequest(byte number)
         {
-            Subpackage package1 = new Subpackage();
-            DateTimeRequest body = new DateTimeRequest();
-            package1.Number = number;
-            package1.PackageType = SubPackageType.DateTimeRequest;
-            package1.Size = 1;
-            package1.Body = body;
-            return package1;
+            Subpackage package = new Subpackage();
+            package.Number = number;
+            package.PackageType = SubPackageType.DateTimeRequest;
+            package.Size = 1;
+            package.Body = new DateTimeRequest();
+            return package;
         }
 
         public override string ToString() => 

@@ -7,12 +7,11 @@ namespace QuariRo.Jupiter.Protocol
     {
         public static Subpackage CreateResponce(byte number, DateTime dateTime)
         {
-            string s = EncodeText(dateTime);
             Subpackage package = new Subpackage();
             DateTimeResponce body = new DateTimeResponce();
             body.Number = number;
             body.DateTime = dateTime;
-            body.Body = Encoding.Default.GetBytes(s);
+            body.Body = Encoding.Default.GetBytes(EncodeText(dateTime));
             package.Body = body;
             package.Number = number;
             package.PackageType = SubPackageType.DateTimeResponce;
@@ -26,15 +25,15 @@ namespace QuariRo.Jupiter.Protocol
         /// </summary>
         public static DateTime DecodeText(string text)
         {
-            string[] strArray = text.Split(new char[] { ',' });
-            string[] strArray2 = strArray[0].Split(new char[] { '/' });
-            int year = Convert.ToInt32(strArray2[0].Replace("ts-", "")) + 0x7d0;
-            int month = Convert.ToInt32(strArray2[1]);
-            int day = Convert.ToInt32(strArray2[2]);
-            string[] strArray3 = strArray[1].Split(new char[] { ':' });
-            int hour = Convert.ToInt32(strArray3[0]);
-            int minute = Convert.ToInt32(strArray3[1]);
-            int second = Convert.ToInt32(strArray3[2]);
+            string[] dateAndTime = text.Split(new char[] { ',' });
+            string[] dateParts = dateAndTime[0].Split(new char[] { '/' });
+            int year = Convert.ToInt32(dateParts[0].Replace("ts-", "")) + 2000;
+            int month = Convert.ToInt32(dateParts[1]);
+            int day = Convert.ToInt32(dateParts[2]);
+            string[] timeParts = dateAndTime[1].Split(new char[] { ':' });
+            int hour = Convert.ToInt32(timeParts[0]);
+            int minute = Convert.ToInt32(timeParts[1]);
+            int second = Convert.ToInt32(timeParts[2]);
             return new DateTime(year, month, day, hour, minute, second);
         }
 
@@ -43,7 +42,7 @@ namespace QuariRo.Jupiter.Protocol
         /// years before 2000 come out negative.
         /// </summary>
         public static string EncodeText(DateTime dt) => 
-            $"ts-{dt.Year - 0x7d0}/{dt.Month:00}/{dt.Day:00},{dt.Hour:00}:{dt.Minute:00}:{dt.Second:00}";
+            $"ts-{dt.Year - 2000}/{dt.Month:00}/{dt.Day:00},{dt.Hour:00}:{dt.Minute:00}:{dt.Second:00}";
 
         public override string ToString() => 
             $"Синхронизация даты и времени: {this.DateTime}";
@@ -55,16 +54,14 @@ namespace QuariRo.Jupiter.Protocol
                 // A null or empty body yields DateTime.MinValue (tick 0) instead of throwing.
                 if ((this.Body != null) && (this.Body.Length > 0))
                 {
-                    string text = Encoding.Default.GetString(this.Body);
-                    return DecodeText(text);
+                    return DecodeText(Encoding.Default.GetString(this.Body));
                 }
-                return new DateTime(0L);
+                return DateTime.MinValue;
             }
             set
             {
                 // The setter re-encodes the body, so Body and DateTime always change together.
-                string s = EncodeText(value);
-                this.Body = Encoding.Default.GetBytes(s);
+                this.Body = Encoding.Default.GetBytes(EncodeText(value));
             }
         }
     }

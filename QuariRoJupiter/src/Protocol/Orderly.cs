@@ -7,7 +7,7 @@ namespace QuariRo.Jupiter.Protocol
     {
         public override string ToString()
         {
-            return string.Format("ping");
+            return "ping";
         }
     }
 }

@@ -63,8 +63,7 @@ namespace QuariRo.Jupiter.Protocol
 	{
 		public override string ToString()
 		{
-			string message = string.Format("Квитанция Ок на № {0:x4}", Number);
-			return message;
+			return string.Format("Квитанция Ок на № {0:x4}", Number);
 		}
 
 		/// <summary>
@@ -81,7 +80,7 @@ namespace QuariRo.Jupiter.Protocol
 			return new Subpackage
 					   {
 						   Number = atSubpackage.Number, 
-                           Size = 0x01,
+                           Size = 1,
 						   PackageType = SubPackageType.AcknowledgeOk,
 						   Body = okBody
 					   };

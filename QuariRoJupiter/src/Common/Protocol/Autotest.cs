@@ -9,8 +9,7 @@ namespace QuariRo.Jupiter.Common.Protocol
 	{
 		public override string ToString()
 		{
-			string message = string.Format("Автотест № {0:x2}", Number);
-			return message;
+			return string.Format("Автотест № {0:x2}", Number);
 		}
 	}
 }

@@ -20,7 +20,6 @@ namespace QuariRo.Jupiter.Common.Protocol
         public static Subpackage CreateCommand(byte number, string commandText)
         {
             Subpackage package = new Subpackage();
-            package.Number = number;
             Command command = new Command();
             command.Number = number;
             command.Body = Encoding.Default.GetBytes(commandText);
@@ -62,12 +61,12 @@ namespace QuariRo.Jupiter.Common.Protocol
         }
 
         public override string ToString() => 
-            $"Команда № {base.Number:x4}: {this.Text}";
+            $"Команда № {this.Number:x4}: {this.Text}";
 
         public string Text
         {
             get => 
-                ((string) ((this.Body != null) ? Encoding.Default.GetString(this.Body) : string.Empty));
+                (this.Body != null) ? Encoding.Default.GetString(this.Body) : string.Empty;
             set => 
                 this.Body = Encoding.Default.GetBytes(value);
         }
@@ -76,9 +75,8 @@ namespace QuariRo.Jupiter.Common.Protocol
         {
             get
             {
-                string text = this.Text;
                 // This is a substring match, so the code may appear anywhere in the text.
-                return (text.Contains(TakeProtectionCommandCode) ? true : false);
+                return this.Text.Contains(TakeProtectionCommandCode);
             }
         }
 
@@ -86,8 +84,7 @@ namespace QuariRo.Jupiter.Common.Protocol
         {
             get
             {
-                string text = this.Text;
-                return (text.Contains(RemoveProtectionCommandCode) ? true : false);
+                return this.Text.Contains(RemoveProtectionCommandCode);
             }
         }
     }

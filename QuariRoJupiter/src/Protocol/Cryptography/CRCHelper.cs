@@ -9,26 +9,26 @@ namespace QuariRo.Jupiter.Protocol.Cryptography
     {
         public static byte[] Compute(byte[] source)
         {
-            ushort num = ushort.MaxValue;
+            ushort crc = ushort.MaxValue;
             for (int i = 0; i < source.Length; i++)
             {
-                num = (ushort) (num ^ source[i]);
+                crc = (ushort) (crc ^ source[i]);
                 for (int j = 0; j < 8; j++)
                 {
-                    if ((num & 1) != 0)
+                    if ((crc & 1) != 0)
                     {
-                        num = (ushort) ((num >> 1) ^ 0xa001);
+                        crc = (ushort) ((crc >> 1) ^ 0xa001);
                     }
                     else
                     {
-                        num = (ushort) (num >> 1);
+                        crc = (ushort) (crc >> 1);
                     }
                 }
             }
             // Swaps the two bytes before conversion. BitConverter follows machine endianness, so
             // on little-endian hosts the original high byte comes first.
-            num = (ushort) ((num >> 8) ^ (num << 8));
-            return BitConverter.GetBytes(num);
+            crc = (ushort) ((crc >> 8) ^ (crc << 8));
+            return BitConverter.GetBytes(crc);
         }
     }
 }
