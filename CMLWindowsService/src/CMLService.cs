@@ -839,7 +839,7 @@ namespace CMLWindowsService
         {
             StringBuilder str = new StringBuilder();
             str.Append("5");
-            str.AppendFormat("{0:00}", (uint)0);
+            str.AppendFormat("{0:00}", 0);
             str.AppendFormat("{0}", 1);
             str.Append(" 18"); //Всегда Contact-Id
             str.AppendFormat("{0:000000}", objectNumber);
@@ -883,7 +883,7 @@ namespace CMLWindowsService
         {
             StringBuilder str = new StringBuilder();
             str.Append("5");
-            str.AppendFormat("{0:00}", (uint)0);
+            str.AppendFormat("{0:00}", 0);
             str.AppendFormat("{0}", 1);
             str.Append(" 18"); //Всегда Contact-Id
             // Source-level events carry the source's InternalNumber as the account and put the

@@ -25,12 +25,12 @@ namespace GalteVio
                 switch (b)
                 {
                     case ESC:
-                        updateData.Add(0x7d);
-                        updateData.Add(0x5d);
+                        updateData.Add(ESC);
+                        updateData.Add(STESC);
                         break;
                     case END:
-                        updateData.Add(0x7d);
-                        updateData.Add(0x5e);
+                        updateData.Add(ESC);
+                        updateData.Add(STEND);
                         break;
                     default:
                         updateData.Add(b);
@@ -49,31 +49,31 @@ namespace GalteVio
             {
                 switch (b)
                 {
-                    // Outside an escape sequence, 0x5e is ordinary data and is kept as is.
-                    case 0x5e:
+                    // Outside an escape sequence, STEND is ordinary data and is kept as is.
+                    case STEND:
                         if (b_check_next)
                         {
-                            updateData.Add(0xfd);
+                            updateData.Add(END);
                             b_check_next = false;
                         }
                         else
                         {
-                            updateData.Add(0x5e);
+                            updateData.Add(STEND);
                         }
                         break;
-                    case 0x5d:
+                    case STESC:
                         if (b_check_next)
                         {
-                            updateData.Add(0x7d);
+                            updateData.Add(ESC);
                             b_check_next = false;
                         }
                         else
                         {
-                            updateData.Add(0x5d);
+                            updateData.Add(STESC);
                         }
                         break;
                     // ESC itself is dropped; only the byte after it decides what gets written.
-                    case 0x7d:
+                    case ESC:
                         b_check_next = true;
                         break;
                     default:

@@ -443,14 +443,14 @@ namespace NORRALIN
 
             //комманда
             comm.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(comm.Count));
-            comm.Insert(0, 1);
+            comm.Insert(0, (byte)CMLEventTag.ACCOUNT);
 
             //ByteStaffing делается в последнюю очередь!
             List<byte> commandForSending = new List<byte>();
             // Stuffing is applied to the whole frame and the 253 end marker is added after, so the
             // marker stays unescaped.
             commandForSending.AddRange(ByteStaffing.ProcessForSending(comm.ToArray()));
-            commandForSending.Add(253);
+            commandForSending.Add(ByteStaffing.END);
 
             return commandForSending.ToArray();
         }

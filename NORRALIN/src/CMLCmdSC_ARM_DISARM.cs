@@ -43,14 +43,14 @@ namespace NORRALIN
             comm.Insert(0, 255); comm.Insert(0, 1); comm.Insert(0, 0);
 
             comm.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(comm.Count));
-            comm.Insert(0, 60);
+            comm.Insert(0, (byte)CMLCommand.SC_ARM_DISARM);
 
 
             // The outer 0,1,3 triple is inserted after the inner length is computed, so it is
             // counted only by the outermost length prefix.
             comm.Insert(0, 3); comm.Insert(0, 1); comm.Insert(0, 1);
             comm.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(comm.Count));
-            comm.Insert(0, 15);
+            comm.Insert(0, (byte)CMLEventTag.COMMAND);
 
             //ByteStaffing делается в последнюю очередь!
             List<byte> commandForSending = new List<byte>();
@@ -58,7 +58,7 @@ namespace NORRALIN
             // is appended, otherwise the terminator itself would be escaped.
             commandForSending.AddRange(ByteStaffing.ProcessForSending(comm.ToArray()));
 
-            commandForSending.Add(253);
+            commandForSending.Add(ByteStaffing.END);
 
             return commandForSending.ToArray();
         }

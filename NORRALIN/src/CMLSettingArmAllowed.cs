@@ -53,8 +53,8 @@ namespace NORRALIN
             List<byte> bytes = new List<byte>();
             // Byte stuffing is applied to the whole packet before the terminator is added.
             bytes.AddRange(ByteStaffing.ProcessForSending(packet.ToArray()));
-            // 0xFD is appended after stuffing, so it marks the end of the message.
-            bytes.Add(0xFD);
+            // END is appended after stuffing, so it marks the end of the message.
+            bytes.Add(ByteStaffing.END);
 
             return bytes.ToArray();
         }

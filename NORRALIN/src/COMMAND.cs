@@ -179,14 +179,14 @@ namespace NORRALIN
                 payload.AddRange(CMLLengthProcessor.ProcessLengthForSending(data.Length));
                 payload.AddRange(data);
             }
-            if (m_command.HasParam == true)
+            if (m_command.HasParam)
             {
                 data = m_command.ParamToByteArray();
                 payload.Add((byte)CMLCommandPayloadTag.PAYLOAD_CMD_PARAM);
                 payload.AddRange(CMLLengthProcessor.ProcessLengthForSending(data.Length));
                 payload.AddRange(data);
             }
-            if (m_command.HasValue == true)
+            if (m_command.HasValue)
             {
                 data = m_command.ValueToByteArray();
                 payload.Add((byte)CMLCommandPayloadTag.PAYLOAD_CMD_VALUE);
@@ -204,10 +204,10 @@ namespace NORRALIN
             payload.Clear();
             payload = null;
             packet.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(packet.Count));
-            packet.Insert(0, (byte)0x0f);
+            packet.Insert(0, (byte)CMLEventTag.COMMAND);
             List<byte> result = new List<byte>();
             result.AddRange(ByteStaffing.ProcessForSending(packet.ToArray()));
-            result.Add(0xfd);
+            result.Add(ByteStaffing.END);
             return result.ToArray();
         }
 

@@ -219,11 +219,11 @@ namespace NORRALIN
                     break;
             }
             data.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(data.Count));
-            data.Insert(0, 0x02);
+            data.Insert(0, (byte)CMLEventTag.EVACK);
 
             List<byte> result = new List<byte>();
             result.AddRange(ByteStaffing.ProcessForSending(data.ToArray()));
-            result.Add(0xfd);
+            result.Add(ByteStaffing.END);
             return result.ToArray();
         }
 

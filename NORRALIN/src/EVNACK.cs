@@ -66,11 +66,11 @@ namespace NORRALIN
             data.Insert(0, (byte)CMLEventPacketTags.TAG_NUMBER);
             data.Add(m_unknownTag);
             data.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(data.Count));
-            data.Insert(0, 0x03);
+            data.Insert(0, (byte)CMLEventTag.EVNACK);
 
             List<byte> result = new List<byte>();
             result.AddRange(ByteStaffing.ProcessForSending(data.ToArray()));
-            result.Add(0xfd);
+            result.Add(ByteStaffing.END);
             return result.ToArray();
         }
 

@@ -224,10 +224,10 @@ namespace NORRALIN
             }
             // пакет CMLEventPacket
             result.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(result.Count));
-            result.Insert(0, (byte)0x46);
+            result.Insert(0, (byte)CMLEventTag.PANEL_EVENT);
             // байтстаффинг B160 + CID (0xFD) в конце
             data.AddRange(ByteStaffing.ProcessForSending(result.ToArray()));
-            data.Add(0xfd);
+            data.Add(ByteStaffing.END);
 
             return data.ToArray();
         }

@@ -89,12 +89,12 @@ namespace NORRALIN
             // Ping tag 1 sits inside operation tag 4; lengths are prefixed from the inside out.
             comm.Insert(0, 1); //команда-тэг ping
             comm.InsertRange(0, CMLLengthProcessor.ProcessLengthForSending(comm.Count));
-            comm.Insert(0, 4); //тэг операции фиксирования событий
+            comm.Insert(0, (byte)CMLEventTag.PING); //тэг операции фиксирования событий
 
             //ByteStaffing делается в последнюю очередь!
             List<byte> commandForSending = new List<byte>();
             commandForSending.AddRange(ByteStaffing.ProcessForSending(comm.ToArray()));
-            commandForSending.Add(253); //EOP
+            commandForSending.Add(ByteStaffing.END); //EOP
             
             return commandForSending.ToArray();
         }
